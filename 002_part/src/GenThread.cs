@@ -1,0 +1,18 @@
+using System;
+
+public partial class GenThread
+{
+    public static Boolean ThreadLive = false;
+    public GenThread()
+    {
+    }
+    /// <summary>
+    /// The static constructor resets the shared thread state once, before first use of the type.
+    /// </summary>
+    static unsafe GenThread()
+    {
+        GenThread.Threadcall = 0;
+        GenThread.ThreadLive = false;
+        return;
+    }
+}
