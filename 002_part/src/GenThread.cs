@@ -3,6 +3,7 @@ using System;
 public partial class GenThread
 {
     public static Boolean ThreadLive = false;
+    public static int Threadcall;
     public GenThread()
     {
     }
