@@ -1120,7 +1120,7 @@ namespace WinTail {
       else{
           lMediamsg.Text = "std";
       }
-      if (oGlue.bAltcodecfpga){
+      if (oGlue.AltCodecFpgaEnabled){
           lCodecmsg.Text = "alt";
       }//end if alt
       else{
