@@ -27,23 +27,31 @@ namespace Tests
             return channel1;
         }
 
+        /// <summary>
+        /// The window keeps a channel present while its CreateIPM has not returned.
+        /// </summary>
         [Fact]
-        public async Task ARunWhoseTestsAllPassEndsInPass()
+        public async Task ARunWhoseTestsAllPassEndsInPassAndHoldsItsChannelUntilKilled()
         {
             DiagRun.Device(channels: "1");
-            Assert.Equal(0, await StartRun());
+            Task<int> channel1 = StartRun();
             DiagRun.WaitFor(() => glue.SemGetResults(99) != Load);
             Assert.Equal(new[] { Pass, Pass, Pass }, new[] { glue.SemGetResults(0), glue.SemGetResults(1), glue.SemGetResults(99) });
+            Assert.NotSame(channel1, await Task.WhenAny(channel1, Task.Delay(500)));
+            glue.KillThreads();
+            Assert.Same(channel1, await Task.WhenAny(channel1, Task.Delay(2000)));
+            Assert.Equal(0, await channel1);
         }
 
         [Fact]
-        public async Task AFailingTestFailsItsPartAndTheRun()
+        public void AFailingTestFailsItsPartAndTheRun()
         {
             DiagRun.Device(channels: "1", fail: "PCI Bus");
-            await StartRun();
-            DiagRun.WaitFor(() => glue.SemGetResults(0) != Run);
+            StartRun();
+            DiagRun.WaitFor(() => glue.SemGetResults(0) < Run && glue.SemGetResults(1) < Run);
             Assert.Equal(new[] { Fail, Pass, Fail }, new[] { glue.SemGetResults(0), glue.SemGetResults(1), glue.SemGetResults(99) });
             Assert.Contains("PCI Bus................. FAILED", DiagRun.Log("carrier.log"));
+            glue.KillThreads();
         }
 
         [Fact]

@@ -175,8 +175,10 @@ public partial class DiagGlue
     }
 
     /// <summary>
-    /// Boots a fitted channel and runs its codec tests; gives 0 when they ran, -1 when the
-    /// channel did not boot or the run was stopped.
+    /// Boots a fitted channel and runs its codec tests, then holds the channel, with its result,
+    /// until its run is stopped by the kill flag or the next SetupFRUS; the window keeps it present
+    /// while this has not returned. Gives 0 when the tests ran, -1 at once when the channel is not
+    /// fitted, and -1 when it did not boot or the run was stopped before the tests ended.
     /// </summary>
     public int CreateIPM(int channel)
     {
@@ -191,6 +193,7 @@ public partial class DiagGlue
             {
                 Log(log, "Boot FAILED at stage " + stage + Environment.NewLine);
                 SemSetResults(channel, Fail);
+                while (!Stopped(run)) Thread.Sleep(100);
                 return -1;
             }
         }
@@ -200,6 +203,7 @@ public partial class DiagGlue
         if (Stopped(run)) return -1;
         SemSetResults(channel, passed ? Pass : Fail);
         Log("diag.log", "Codec Ch " + channel + ": " + (passed ? "PASSED" : "FAILED") + Environment.NewLine);
+        while (!Stopped(run)) Thread.Sleep(100);
         return 0;
     }
 
