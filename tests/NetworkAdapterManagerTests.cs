@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Management;
 using System.Threading;
 using System.Xml.Linq;
 using K2ConfigWCFService;
@@ -81,13 +82,35 @@ namespace Tests
         }
 
         [Fact]
-        public void GetAdapterInfoNamesEveryPropertyOfEveryAdapter()
+        public void GetAdapterInfoGivesEveryPropertyOfEveryAdapterWithItsValue()
         {
             var expected = XDocument.Load(InProcessService.Repository).Root.Elements("instance")
                 .Where(e => (string)e.Attribute("class") == "Win32_NetworkAdapter")
                 .Select(e => string.Join("|", e.Elements().Select(p => (string)p.Attribute("name"))));
-            string[] blocks = manager.GetAdapterInfo().Split(new[] { Environment.NewLine + Environment.NewLine + Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(expected, blocks.Select(b => b.Trim().Replace(Environment.NewLine, "|")));
+            string[][] blocks = manager.GetAdapterInfo().Split(new[] { Environment.NewLine + Environment.NewLine + Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(b => b.Trim().Split(new[] { Environment.NewLine }, StringSplitOptions.None)).ToArray();
+            Assert.Equal(expected, blocks.Select(b => string.Join("|", b.Where((line, i) => i % 2 == 0))));
+            Assert.Equal(new[] { "1", "Loopback Pseudo-Interface 1", "True", "1073741824", "1" }, blocks[0].Where((line, i) => i % 2 == 1));
+        }
+
+        [Fact]
+        public void WithoutTheEventSourceTheAdapterIsStillSet()
+        {
+            // Mono's default log on Linux holds no source.
+            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            try
+            {
+                Assert.Equal(0u, manager.SetInterfaceIP(13, "203.0.113.13", "255.255.255.0", "203.0.113.1", false));
+                Assert.Equal(0u, manager.SetInterfaceName(13, "loopback pseudo-interface 1"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
+            }
+            var config = new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances().Cast<ManagementObject>().Single(o => (uint)o["InterfaceIndex"] == 13);
+            Assert.Equal(new[] { "203.0.113.13", "203.0.113.1" }, new[] { "IPAddress", "DefaultIPGateway" }.Select(p => ((string[])config[p])[0]));
+            Assert.Contains("NetConnectionID" + Environment.NewLine + "loopback pseudo-interface 2" + Environment.NewLine, manager.GetAdapterInfo());
         }
     }
 }

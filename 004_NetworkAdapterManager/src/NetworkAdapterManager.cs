@@ -28,13 +28,12 @@ namespace NetworkAdapterManager
           if (oReturn[oProperty.Name] != null)
           {
             // Array values are written as the property name followed by one element per line.
-            // Non-string arrays give no element lines, because the cast to string[] yields null.
             if (oReturn[oProperty.Name].GetType().IsArray)
             {
               Console.WriteLine("{0}:", oProperty.Name);        
               ReturnString.AppendLine(oProperty.Name.ToString());
 
-              string[] sArray = oReturn[oProperty.Name] as string[];
+              Array sArray = oReturn[oProperty.Name] as Array;
               if (sArray != null)
               {
                 foreach (object o in sArray)
@@ -46,9 +45,9 @@ namespace NetworkAdapterManager
             }
             else
             {
-              // For scalar values only the property name goes into the returned text. The value
-              // itself is printed to the console below.
+              // A scalar value is written as the property name followed by the value on its own line.
               ReturnString.AppendLine(oProperty.Name.ToString());              
+              ReturnString.AppendLine(oReturn[oProperty.Name].ToString());
             }
 
             Console.WriteLine("{0}: {1}", oProperty.Name, oReturn[oProperty.Name].ToString());
@@ -112,7 +111,7 @@ namespace NetworkAdapterManager
       // Log to the event log
       EventLog log = new EventLog();
       // The source and log are set only when the source is already registered. This method never
-      // creates it.
+      // creates it, and without it nothing is logged.
       if (EventLog.SourceExists("NetworkConfigSource"))
       {
         log.Source = "NetworkConfigSource";
@@ -142,7 +141,7 @@ namespace NetworkAdapterManager
           // configured mask differs. Any further addresses are not compared.
           if(changeIP)
           {
-            log.WriteEntry("EnableStatic: " + newIPAddress + " : " + newSubnetMask);
+            WriteEntry(log, "EnableStatic: " + newIPAddress + " : " + newSubnetMask);
             ManagementBaseObject setIPParams = targetAdapter.GetMethodParameters("EnableStatic");
             setIPParams["IPAddress"] = new string[] { newIPAddress };
             setIPParams["SubnetMask"] = new string[] { newSubnetMask };
@@ -166,12 +165,12 @@ namespace NetworkAdapterManager
             // given exactly one gateway.
             if (String.IsNullOrEmpty(newGateway))
             {
-              log.WriteEntry("SetGateways (blank): " + newIPAddress);
+              WriteEntry(log, "SetGateways (blank): " + newIPAddress);
               setGateway["DefaultIPGateway"] = new string[] { newIPAddress }; 
             }
             else
             {
-              log.WriteEntry("SetGateways: " + newGateway);
+              WriteEntry(log, "SetGateways: " + newGateway);
               setGateway["DefaultIPGateway"] = new string[] { newGateway }; 
             }
             
@@ -185,7 +184,7 @@ namespace NetworkAdapterManager
       }
       catch(Exception e)
       {
-        log.WriteEntry("SetInterfaceIP exception: " + e.Message);
+        WriteEntry(log, "SetInterfaceIP exception: " + e.Message);
       }
 
       return result;
@@ -238,7 +237,7 @@ namespace NetworkAdapterManager
           newName = newName.Substring(0, newName.Length - endNumber.Length) + newEndNumber;
         }
 
-        log.WriteEntry("SetInterfaceName: Name conflict. Trying " + newName);
+        WriteEntry(log, "SetInterfaceName: Name conflict. Trying " + newName);
         conflict = FindAdapterByName(newName);
       }
 
@@ -254,6 +253,17 @@ namespace NetworkAdapterManager
       }
 
       return 0;
+    }
+
+    /// <summary>
+    /// Writes to the event log only when its source was set, so a missing source stops no work
+    /// </summary>
+    /// <param name="log"></param>
+    /// <param name="message"></param>
+    private static void WriteEntry(EventLog log, string message)
+    {
+      if (!String.IsNullOrEmpty(log.Source))
+        log.WriteEntry(message);
     }
 
     /// <summary>
