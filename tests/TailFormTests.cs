@@ -122,6 +122,67 @@ namespace Tests
             }));
         }
 
+        static Exception Open()
+        {
+            Exception error = null;
+            var ui = new Thread(() => { try { new TailForm().Dispose(); } catch (Exception e) { error = e; } });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(60000), "the window did not open");
+            return error;
+        }
+
+        [Fact]
+        public void AServiceThatIsNotInstalledOrDoesNotStopLetsTheWindowOpen()
+        {
+            try
+            {
+                Environment.SetEnvironmentVariable("SERVICES_NOT_INSTALLED", "IxmeZo AppService");
+                Assert.Null(Open());
+                Environment.SetEnvironmentVariable("SERVICES_NOT_INSTALLED", null);
+                Environment.SetEnvironmentVariable("SERVICES_NOT_STOPPING", "IxmeZo AppService");
+                Assert.Null(Open());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SERVICES_NOT_INSTALLED", null);
+                Environment.SetEnvironmentVariable("SERVICES_NOT_STOPPING", null);
+            }
+        }
+
+        [Fact]
+        public void AQuestionIsAskedOnceAndItsAnswerHandedBack()
+        {
+            window.Do(() => window.Field<System.Windows.Forms.Timer>("timer1").Enabled = false);
+            window.Form.oGlue.SemSetPrompt(1, 1, "Is the loopback cable fitted?");
+            var answering = new Thread(() =>
+            {
+                for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; Thread.Sleep(100))
+                {
+                    Form box = window.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Question"));
+                    if (box == null) continue;
+                    box.Invoke((Action)(() => box.DialogResult = DialogResult.Yes));
+                    return;
+                }
+            });
+            answering.Start();
+            window.Raise("timer1_Tick", null, EventArgs.Empty);
+            answering.Join();
+            Assert.Equal(2, window.Form.oGlue.SemGetPrompt(1));
+            Assert.Equal("Yes", window.Form.oGlue.GetPromptMessage(1));
+        }
+
+        [Fact]
+        public void ArchiveReportsTheSystemInfoWhileTheResultBlinks()
+        {
+            File.WriteAllText(@"c:\profile\config\mfginfo.ini", "[serial]\nSN42\n");
+            window.Form.oGlue.SemSetResults(99, 5);
+            // Archiving goes on to start zip.exe, which this machine lacks.
+            Record.Exception(() => window.Raise("ArchiveButton_MouseUp", null, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            Assert.Contains("Serial Number:  SN42\n", DiagRun.Log("diag.log"));
+        }
+
         [Fact]
         public void StartRunsTheDiagnosticsToPassOrFail()
         {

@@ -100,7 +100,7 @@ namespace WinTail {
       public bool[] gDisableThread = {true, false, false, false, false, false, true};
 
       public bool[] mStatusArray = new bool[]{true,true,true,true,true}; //pass, fail, idle, unknown, off
-      public string[] StatusText = new string[]{"fail","pass","run","load","empty"};
+      public string[] StatusText = new string[]{"fail","pass","run","load","empty","blink"};
       //parse Carrier testlist
           private enum platID {
           summit = 0,
@@ -941,7 +941,7 @@ namespace WinTail {
             AppendTxtBox(newData);
         }
         catch (Exception mment){
-            Console.WriteLine("Exception: %s, %s","myTail_MoreData()", mment.Message);
+            Console.WriteLine("Exception: {0}, {1}","myTail_MoreData()", mment.Message);
         }
     }//End myTail_MoreData
 
@@ -1078,7 +1078,7 @@ namespace WinTail {
          curText = statusbox1.Items[item].ToString();
          result  = oGlue.SemGetResults(item);
          // StatusText is indexed by the raw result value, so its order must match the status enum:
-         // 0 fail, 1 pass, 2 run, 3 load, 4 gone shown as "empty".
+         // 0 fail, 1 pass, 2 run, 3 load, 4 gone shown as "empty", 5 blink.
          string s2u =   StatusText[result];
          if (curText != s2u){
             //no need to update screen constantly
@@ -1088,7 +1088,12 @@ namespace WinTail {
       LogList.Refresh();
 
       if   (oGlue.SemGetPrompt(1) == 1){
-         MessageBox.Show(oGlue.GetPromptMessage(1),"Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+         // As with prompt 2 below, the timer is stopped while the box is up. The request is
+         // cleared with state 2 and the answer, "Yes" or "No", as its message.
+         timer1.Enabled = false;
+         DialogResult answer = MessageBox.Show(oGlue.GetPromptMessage(1),"Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+         oGlue.SemSetPrompt(1,2,answer.ToString());
+         timer1.Enabled = true;
       }
 
       if   (oGlue.SemGetPrompt(2) == 1){
@@ -1291,9 +1296,10 @@ namespace WinTail {
   }//end comboBox1_SelectedIndexChanged
 
   /// <summary>
-  /// Stops the application service, then statussvr, polling each every 500 ms until Stopped, then
-  /// waits another 2 s. This runs on the UI thread from the constructor, which is why the Wait form
-  /// is shown around it.
+  /// Stops the application service, then statussvr, polling each every 500 ms until Stopped or
+  /// 30 s have passed, then waits another 2 s. A service that is not installed ends the stopping.
+  /// This runs on the UI thread from the constructor, which is why the Wait form is shown around
+  /// it.
   /// </summary>
   private void StopServices(){
           //shutdown services in order.
@@ -1309,7 +1315,10 @@ namespace WinTail {
                  servcon1.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending) ){
                  servcon1.Stop();
              }
-             while( (servcon1.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)){
+             // The wait gives up after 60 polls, so a paused, starting or stuck service cannot hang
+             // the startup.
+             int polls = 0;
+             while( (servcon1.Status != System.ServiceProcess.ServiceControllerStatus.Stopped) && (polls++ < 60)){
                  System.Threading.Thread.Sleep(500);
                  servcon1.Refresh();
              }
@@ -1318,7 +1327,8 @@ namespace WinTail {
                  servcon1.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending)){
                  servcon1.Stop();
              }
-             while (servcon1.Status != System.ServiceProcess.ServiceControllerStatus.Stopped){
+             polls = 0;
+             while (servcon1.Status != System.ServiceProcess.ServiceControllerStatus.Stopped && (polls++ < 60)){
                  System.Threading.Thread.Sleep(500);
                  servcon1.Refresh();
              }
@@ -1330,6 +1340,9 @@ namespace WinTail {
       }
       catch(System.ComponentModel.InvalidAsynchronousStateException e){
                  Console.WriteLine("CYNEBEX System Status Server could not be stopped: %s",e.Message);
+      }
+      catch(InvalidOperationException e){
+                 Console.WriteLine("CYNEBEX System Status Server could not be stopped: {0}",e.Message);
       }
       
       return;
@@ -1365,6 +1378,7 @@ namespace WinTail {
          const string file     = "c:\\profile\\config\\mfginfo.ini";
          string line = "start"; //init it to something other than null.
 
+         try{
          reader = new StreamReader(file);
          while(line != null){
              line = reader.ReadLine();
@@ -1386,6 +1400,12 @@ namespace WinTail {
                      break;
              }//end switch
          }//end while
+         }catch (Exception e){
+             // A missing or unreadable ini file is reported and ends the archive.
+             oGlue.reportInfoGUI("Warning: " + e.Message + "\n");
+             if (reader != null) reader.Close();
+             return false;
+         }
          reader.Close();
 
          // get the time for the file name.
@@ -1453,6 +1473,7 @@ namespace WinTail {
          zproc.StartInfo.CreateNoWindow = true;
          zproc.Start();
          zproc.WaitForExit(10000);
+         zproc.Dispose();
          if(!gFactory){
              oGlue.reportInfoGUI("Archiving logs to " + zfile + ".\n");
              return true;
@@ -1462,8 +1483,8 @@ namespace WinTail {
          //
          Ping pingsender = new Ping();
          try{
-             // The timeout argument is in milliseconds, so the reply must come within 3 ms.
-             PingReply r = pingsender.Send(machinename,3);
+             // The timeout argument is in milliseconds, so the reply must come within 3 s.
+             PingReply r = pingsender.Send(machinename,3000);
              if (r.Status != IPStatus.Success){
                  oGlue.reportInfoGUI("Warning: Ping failed to machine - " + machinename + "\n");
                  Console.WriteLine("Could not ping machinename: %s", machinename);
@@ -1677,7 +1698,7 @@ namespace WinTail {
           glastsearch = lastsearch_t.eNext;
 
           int i = tailFileContentsTextbox.Text.IndexOf(needle,gCurrentSearchPos);
-          if (i < 1){
+          if (i < 0){
               return;
           }
           // The position is left just after the match, so the next Next finds the following one.
@@ -1716,7 +1737,7 @@ namespace WinTail {
 
           //look for textfrom bottom up.
           int i = tailFileContentsTextbox.Text.LastIndexOf(needle,gCurrentSearchPos);
-          if (i < 1){
+          if (i < 0){
               return;
           }
           gCurrentSearchPos = i;

@@ -1,7 +1,9 @@
 // Stand-in for the Windows service manager's ServiceController, whose members throw under Mono.
 // Every named service runs until Stop is called on it in this process; a later Refresh then
-// finds it stopped.
+// finds it stopped. The comma-separated names in SERVICES_NOT_INSTALLED are not installed, so
+// reading their Status throws; those in SERVICES_NOT_STOPPING stay StopPending once stopped.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace System.ServiceProcess
 {
@@ -16,6 +18,7 @@ namespace System.ServiceProcess
     {
         static readonly HashSet<string> stopped = new HashSet<string>();
         string serviceName;
+        ServiceControllerStatus status;
 
         public string ServiceName
         {
@@ -23,17 +26,30 @@ namespace System.ServiceProcess
             set { serviceName = value; Refresh(); }
         }
 
-        public ServiceControllerStatus Status { get; private set; }
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                if (Named("SERVICES_NOT_INSTALLED")) throw new InvalidOperationException("Service " + serviceName + " was not found on this computer.");
+                return status;
+            }
+        }
 
         public void Stop()
         {
             lock (stopped) stopped.Add(serviceName);
-            Status = ServiceControllerStatus.StopPending;
+            status = ServiceControllerStatus.StopPending;
         }
 
         public void Refresh()
         {
-            lock (stopped) Status = stopped.Contains(serviceName) ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running;
+            lock (stopped) status = !stopped.Contains(serviceName) ? ServiceControllerStatus.Running
+                : Named("SERVICES_NOT_STOPPING") ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped;
+        }
+
+        bool Named(string setting)
+        {
+            return (Environment.GetEnvironmentVariable(setting) ?? "").Split(',').Contains(serviceName);
         }
     }
 }
