@@ -103,14 +103,21 @@ namespace Tests
             {
                 Assert.Equal(0u, manager.SetInterfaceIP(13, "203.0.113.13", "255.255.255.0", "203.0.113.1", false));
                 Assert.Equal(0u, manager.SetInterfaceName(13, "loopback pseudo-interface 1"));
+                Assert.Contains("NetConnectionID" + Environment.NewLine + "loopback pseudo-interface 2" + Environment.NewLine, manager.GetAdapterInfo());
+                Assert.Equal(0u, service.SetDeviceInfo(XElement.Parse("<DeviceInfo><AdapterInfo interfaceIndex='13' name='eth3' ipAddress='203.0.113.23' subnetMask='255.255.255.0' gateway='203.0.113.1' /></DeviceInfo>")));
+                string[] set = null;
+                for (int i = 0; i < 50 && (set == null || set[0] != "203.0.113.23"); i++, Thread.Sleep(100))
+                {
+                    var config = new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances().Cast<ManagementObject>().Single(o => (uint)o["InterfaceIndex"] == 13);
+                    set = new[] { "IPAddress", "DefaultIPGateway" }.Select(p => config[p] == null ? null : ((string[])config[p])[0]).ToArray();
+                }
+                Assert.Equal(new[] { "203.0.113.23", "203.0.113.1" }, set);
+                Assert.Contains("NetConnectionID" + Environment.NewLine + "eth3" + Environment.NewLine, manager.GetAdapterInfo());
             }
             finally
             {
                 Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
             }
-            var config = new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances().Cast<ManagementObject>().Single(o => (uint)o["InterfaceIndex"] == 13);
-            Assert.Equal(new[] { "203.0.113.13", "203.0.113.1" }, new[] { "IPAddress", "DefaultIPGateway" }.Select(p => ((string[])config[p])[0]));
-            Assert.Contains("NetConnectionID" + Environment.NewLine + "loopback pseudo-interface 2" + Environment.NewLine, manager.GetAdapterInfo());
         }
     }
 }

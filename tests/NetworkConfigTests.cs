@@ -113,7 +113,7 @@ namespace Tests
             string own = Dns.GetHostName();
             string entries = "[\"192.0.2.60 studio1 studio1_he0\", \"192.0.2.70 studio2 studio2_he0\", \"192.0.2.80 studio4\", \"192.0.2.90 " + own + " " + own + "_he0\"]";
             Assert.Equal("true", service.Post("SetHostTable", "application/json", entries).Value);
-            Assert.Equal(new[] { "# studio hosts", "192.0.2.60 studio1 studio1_he0", "", "192.0.2.52 studio3 studio3_he0", "192.0.2.70 studio2 studio2_he0", "" },
+            Assert.Equal(new[] { "# studio hosts", "192.0.2.60 studio1 studio1_he0", "", "192.0.2.52 studio3 studio3_he0", "192.0.2.70 studio2 studio2_he0", "192.0.2.80 studio4", "" },
                 File.ReadAllLines(service.HostsFile));
         }
 
@@ -149,6 +149,25 @@ namespace Tests
                 service.Stop();
                 Assert.False(service.Answers());
             }
+        }
+    }
+
+    /// <summary>
+    /// SetHostTable in process, where the hosts file is a file of that Windows name in DiagRun's
+    /// folder.
+    /// </summary>
+    [Collection("diag")]
+    public class HostTableTests
+    {
+        [Fact]
+        public void AHostsFileThatCannotBeReadIsLeftAsItIs()
+        {
+            const string hosts = @"C:\Windows\System32\drivers\etc\hosts";
+            File.WriteAllLines(hosts, new[] { "192.0.2.50 studio1" });
+            // Held open without sharing reads, so only reading it fails.
+            using (new FileStream(hosts, FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.False(new K2ConfigWCFService.K2ConfigService().SetHostTable(new[] { "192.0.2.70 studio2" }));
+            Assert.Equal(new[] { "192.0.2.50 studio1" }, File.ReadAllLines(hosts));
         }
     }
 }

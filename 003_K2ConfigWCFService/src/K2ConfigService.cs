@@ -89,8 +89,9 @@ namespace K2ConfigWCFService
             }
             catch (Exception ex)
             {
-                myLog.WriteEntry("GetDeviceInfo Exception: " + ex.Message);
+                WriteEntry(myLog, "GetDeviceInfo Exception: " + ex.Message);
             }
+            myLog.Dispose();
             return infoDoc;
         }
 
@@ -125,7 +126,9 @@ namespace K2ConfigWCFService
         {
             try
             {
-                string[] currentEntries = GetHostTable();
+                // Read here, not through GetHostTable, so an unreadable file fails the call instead of
+                // being replaced by GetHostTable's error text.
+                string[] currentEntries = System.IO.File.ReadAllLines(hostPath);
                 string[] combinedEntries = new string[currentEntries.Length + newHostEntries.Length];
 
                 int curidx = -1;
@@ -178,7 +181,7 @@ namespace K2ConfigWCFService
                 foreach (string newentry in newHostEntries)
                 {
                     string[] entryParts = newentry.Trim().Split((char[])null, 10, StringSplitOptions.RemoveEmptyEntries);
-                    if (entryParts.Length > 2)    //just to validate we have a valid entry part
+                    if (entryParts.Length >= 2)    //just to validate we have a valid entry part
                     {
                         string entryName = string.Empty;
                         foreach (string entryPart in entryParts)
@@ -261,6 +264,7 @@ namespace K2ConfigWCFService
 
         public UInt32 SetDeviceInfo(System.Xml.Linq.XElement infoDoc)
         {
+            UInt32 result = 0;
             var myLog = new System.Diagnostics.EventLog();
             if (System.Diagnostics.EventLog.SourceExists("NetworkConfigSource"))
             {
@@ -269,27 +273,38 @@ namespace K2ConfigWCFService
             }
             try
             {
-                myLog.WriteEntry("Starting SetDeviceInfo");
+                WriteEntry(myLog, "Starting SetDeviceInfo");
                 foreach (System.Xml.Linq.XElement element in infoDoc.Nodes())
                 {
                     UInt32 interfaceIndex = Convert.ToUInt32(element.Attribute("interfaceIndex").Value);
                     string adapterName = element.Attribute("name").Value;
-                    myLog.WriteEntry("SetInterfaceName " + interfaceIndex.ToString() + " " + adapterName);
+                    WriteEntry(myLog, "SetInterfaceName " + interfaceIndex.ToString() + " " + adapterName);
                     netDLL.SetInterfaceName(interfaceIndex, adapterName);
                     string ipAddress = element.Attribute("ipAddress").Value;
                     string subnetMask = element.Attribute("subnetMask").Value;
                     string gateway = element.Attribute("gateway").Value;
                     bool isDHCP = false;
-                    myLog.WriteEntry("SetInterfaceIP " + ipAddress + " " + subnetMask + " " + gateway + " " + isDHCP.ToString());
+                    WriteEntry(myLog, "SetInterfaceIP " + ipAddress + " " + subnetMask + " " + gateway + " " + isDHCP.ToString());
                     SetInterfaceIP(interfaceIndex, ipAddress, subnetMask, gateway, isDHCP);
                 }
             }
             catch (Exception e)
             {
-                myLog.WriteEntry("SetDeviceInfo exception: " + e.Message);
+                WriteEntry(myLog, "SetDeviceInfo exception: " + e.Message);
+                result = UInt32.MaxValue;
             }
-            myLog.WriteEntry("Finished with SetDeviceInfo");
-            return 0;
+            WriteEntry(myLog, "Finished with SetDeviceInfo");
+            myLog.Dispose();
+            return result;
+        }
+
+        /// <summary>
+        /// Writes to the event log only when its source was set, so a missing source stops no work
+        /// </summary>
+        private static void WriteEntry(System.Diagnostics.EventLog log, string message)
+        {
+            if (!String.IsNullOrEmpty(log.Source))
+                log.WriteEntry(message);
         }
 
     }

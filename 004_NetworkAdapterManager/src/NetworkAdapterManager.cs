@@ -187,6 +187,7 @@ namespace NetworkAdapterManager
         WriteEntry(log, "SetInterfaceIP exception: " + e.Message);
       }
 
+      log.Dispose();
       return result;
     }
 
@@ -218,6 +219,7 @@ namespace NetworkAdapterManager
         if ((uint)conflict["InterfaceIndex"] == interfaceIndex)
         {
           // this is the same interface
+          log.Dispose();
           return 0;
         }
 
@@ -252,6 +254,7 @@ namespace NetworkAdapterManager
         targetAdapter.Put();
       }
 
+      log.Dispose();
       return 0;
     }
 
