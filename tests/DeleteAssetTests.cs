@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Xunit;
@@ -25,6 +26,28 @@ namespace Tests
             return Programs.Run(exe, args, store, i => i.EnvironmentVariables["MEDIA_STORE"] = store, out output);
         }
 
+        /// <summary>
+        /// Runs with "/signal NAME" before args, NAME a new semaphore; tells whether the run posted
+        /// it.
+        /// </summary>
+        int RunSignalling(string args, Action<ProcessStartInfo> setup, out string output, out bool signalled)
+        {
+            string name = "evt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            IntPtr sem = sem_open("/" + name, 0x40 /* O_CREAT */, Convert.ToUInt32("600", 8), 0);
+            Assert.NotEqual(IntPtr.Zero, sem);
+            try
+            {
+                int code = Programs.Run(exe, "/signal " + name + " " + args, store, setup, out output);
+                var deadline = new Timespec { Seconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5 };
+                signalled = sem_timedwait(sem, ref deadline) == 0;
+                return code;
+            }
+            finally
+            {
+                sem_unlink("/" + name);
+            }
+        }
+
         string Asset(string name)
         {
             string path = Path.Combine(store, "V", name);
@@ -36,34 +59,26 @@ namespace Tests
         [Fact]
         public void DeletesTheAssetThenSignalsTheWaitingCaller()
         {
-            string name = "evt" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            IntPtr sem = sem_open("/" + name, 0x40 /* O_CREAT */, Convert.ToUInt32("600", 8), 0);
-            Assert.NotEqual(IntPtr.Zero, sem);
-            try
-            {
-                string clip = Asset("clip1"), other = Asset("clip2");
-                string output;
-                Assert.Equal(0, Run("/signal " + name + " /uml V:clip1", out output));
-                var deadline = new Timespec { Seconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5 };
-                Assert.Equal(0, sem_timedwait(sem, ref deadline));
-                Assert.False(Directory.Exists(clip));
-                Assert.True(Directory.Exists(other));
+            string clip = Asset("clip1"), other = Asset("clip2");
+            string output;
+            bool signalled;
+            Assert.Equal(0, RunSignalling("/uml V:clip1", i => i.EnvironmentVariables["MEDIA_STORE"] = store, out output, out signalled));
+            Assert.True(signalled);
+            Assert.False(Directory.Exists(clip));
+            Assert.True(Directory.Exists(other));
 
-                Assert.Equal(0, Run("/uml V:clip2", out output));
-                Assert.False(Directory.Exists(other));
-            }
-            finally
-            {
-                sem_unlink("/" + name);
-            }
+            Assert.Equal(0, Run("/uml V:clip2", out output));
+            Assert.False(Directory.Exists(other));
         }
 
         [Fact]
-        public void AnAbsentAssetIsOnlyLogged()
+        public void AnAbsentAssetIsOnlyLoggedAndTheCallerSignalled()
         {
             string clip = Asset("clip1");
             string output;
-            Assert.Equal(0, Run("/uml V:clip9", out output));
+            bool signalled;
+            Assert.Equal(0, RunSignalling("/uml V:clip9", i => i.EnvironmentVariables["MEDIA_STORE"] = store, out output, out signalled));
+            Assert.True(signalled);
             Assert.Contains("edl/cmf//localhost/V:clip9 does not exist", output);
             Assert.True(Directory.Exists(clip));
         }
@@ -79,19 +94,23 @@ namespace Tests
         }
 
         [Fact]
-        public void AUmlWithoutAVolumeFails()
+        public void AUmlWithoutAVolumeFailsAndSignalsTheCaller()
         {
             string output;
-            Assert.NotEqual(0, Run("/uml clip1", out output));
+            bool signalled;
+            Assert.NotEqual(0, RunSignalling("/uml clip1", null, out output, out signalled));
+            Assert.True(signalled);
             Assert.Contains("Unable to parse the supplied UML; missing volume string", output);
         }
 
         [Fact]
-        public void AStoreOutOfReachTimesOut()
+        public void AStoreOutOfReachTimesOutAndSignalsTheCaller()
         {
             string output;
-            int code = Programs.Run(exe, "/uml V:clip1", store, i => i.EnvironmentVariables.Remove("MEDIA_STORE"), out output);
+            bool signalled;
+            int code = RunSignalling("/uml V:clip1", i => i.EnvironmentVariables.Remove("MEDIA_STORE"), out output, out signalled);
             Assert.NotEqual(0, code);
+            Assert.True(signalled);
             Assert.Contains("Timed out when trying to connect to server", output);
         }
     }

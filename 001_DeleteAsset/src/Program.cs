@@ -69,6 +69,7 @@ namespace DeleteAsset
             {
                 Console.WriteLine("Example usage: DeleteAsset.exe /signal <signal name> /uml <asset UML>");
                 GrassValley.Mseries.MetadataSrv.LogAccess.LogMsg("Example usage: DeleteAsset.exe /signal <signal name> /uml <asset UML>");
+                CloseConnections();
                 System.Environment.ExitCode = EXIT_FAILURE;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
@@ -85,6 +86,7 @@ namespace DeleteAsset
                 GrassValley.Mseries.MetadataSrv.LogAccess.LogMsg("DeleteAsset - Unable to parse the supplied UML; missing volume string");
                 System.Threading.Thread.Sleep(100);
                 System.Windows.Forms.Application.DoEvents();
+                CloseConnections();
                 System.Environment.ExitCode = EXIT_FAILURE;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
@@ -140,8 +142,6 @@ namespace DeleteAsset
             {
                 GrassValley.Mseries.MetadataSrv.LogAccess.LogMsg("DeleteAsset - Calling delete asset on asset: " + strQueryUri);
                 mediaMgr.DeleteAsset(strQueryUri);
-                // The waiting process is signalled only on this branch, after DeleteAsset returns.
-                SetEvent(eventHandle); //Signal the calling C code that the 'Delete' is complete.
             }
             else
             {
@@ -160,10 +160,12 @@ namespace DeleteAsset
         }
         /// <summary>
         /// This can be called before either object exists, from the Ctrl+C handler or an early
-        /// failure, so both are null-checked.
+        /// failure, so both are null-checked. Every end of the run passes here, so the waiting
+        /// caller is signalled first, whether the asset was deleted or not.
         /// </summary>
         static void CloseConnections()
         {
+            SetEvent(eventHandle); //Signal the calling C code that the 'Delete' is complete.
             if (connection != null)
             {
                 connection.CloseConnection();
