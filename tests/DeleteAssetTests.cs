@@ -8,7 +8,7 @@ namespace Tests
 {
     public class DeleteAssetTests
     {
-        static readonly string exe = Programs.Exe("001_DeleteAsset", "DeleteAsset.exe");
+        static readonly string exe = Programs.Exe("DeleteAsset", "DeleteAsset.exe");
         readonly string store = Programs.NewFolder();
 
         [StructLayout(LayoutKind.Sequential)]
