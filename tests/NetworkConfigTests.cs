@@ -15,7 +15,7 @@ namespace Tests
     /// </summary>
     public sealed class RunningService : IDisposable
     {
-        static readonly string exe = Programs.Exe("005_NetworkConfigSrv", "NetworkConfigSrv.exe");
+        static readonly string exe = Programs.Exe("NetworkConfigSrv", "NetworkConfigSrv.exe");
         public static readonly string BaseAddress = (string)XDocument.Load(exe + ".config").Descendants("add")
             .Single(a => (string)a.Attribute("key") == "baseAddress").Attribute("value");
         public readonly string Folder = Programs.NewFolder();
