@@ -31,7 +31,7 @@ namespace NetworkAdapterManager
             if (oReturn[oProperty.Name].GetType().IsArray)
             {
               Console.WriteLine("{0}:", oProperty.Name);        
-              ReturnString.AppendLine(oProperty.Name.ToString());
+              ReturnString.AppendLine(oProperty.Name);
 
               Array sArray = oReturn[oProperty.Name] as Array;
               if (sArray != null)
@@ -46,7 +46,7 @@ namespace NetworkAdapterManager
             else
             {
               // A scalar value is written as the property name followed by the value on its own line.
-              ReturnString.AppendLine(oProperty.Name.ToString());              
+              ReturnString.AppendLine(oProperty.Name);              
               ReturnString.AppendLine(oReturn[oProperty.Name].ToString());
             }
 
@@ -89,7 +89,7 @@ namespace NetworkAdapterManager
         }
       }
 
-      return new Uri(returnIP.ToString());
+      return new Uri(returnIP);
     }
 
     /// <summary>
@@ -120,8 +120,6 @@ namespace NetworkAdapterManager
 
       try
       {
-        ManagementObjectCollection objects = objMcAdapterConfig.GetInstances();
-
         ManagementBaseObject setIP = null;
         ManagementObject targetAdapter = FindAdapterConfig(interfaceIndex);
         if (targetAdapter != null)
