@@ -119,7 +119,7 @@ namespace K2ConfigWCFService
 
         public string GetMessage()
         {
-            return "Hello! This is " + Environment.MachineName.ToString();
+            return "Hello! This is " + Environment.MachineName;
         }
 
         public bool SetHostTable(string[] newHostEntries)
@@ -238,7 +238,7 @@ namespace K2ConfigWCFService
 
         public UInt32 SetInterfaceIP(UInt32 interfaceIndex, string newIPAddress, string newSubnetMask, string newGateway, bool isDHCP)
         {
-            bool queued = System.Threading.ThreadPool.QueueUserWorkItem(o => {
+            System.Threading.ThreadPool.QueueUserWorkItem(o => {
                 _SetInterfaceIP(interfaceIndex, newIPAddress, newSubnetMask, newGateway, isDHCP); 
             });
             return 0;
