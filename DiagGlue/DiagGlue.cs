@@ -6,7 +6,7 @@ public partial class DiagGlue
     public Boolean bAltmediafpga;
     public Boolean AltCodecFpgaEnabled;
    
-    unsafe public void SendHandle(int parenthand)
+    public void SendHandle(int parenthand)
     {
         Newmain.gParentHandle = (IntPtr)parenthand;
     }
@@ -63,10 +63,9 @@ public partial class DiagGlue
 
         // The ANSI copy lives in unmanaged memory and must be freed after the native call returns;
         // it is not collected by the GC.
-        sbyte* buf = (sbyte*)(void*)Marshal.StringToHGlobalAnsi(message);
+        sbyte* buf = (sbyte*)Marshal.StringToHGlobalAnsi(message);
         Newmain.s_reportInfoGUI(buf);
-        IntPtr ptr = new System.IntPtr(buf);
-        Marshal.FreeHGlobal(ptr);
+        Marshal.FreeHGlobal((IntPtr)buf);
 
     }
     public int rescanHW()
@@ -74,7 +73,7 @@ public partial class DiagGlue
         return 0; 
     }
 
-    unsafe public void ReleaseResources()
+    public void ReleaseResources()
     {
         // Finalization is suppressed before cleanup, so FinalizeResources runs here and not again
         // from a finalizer.

@@ -10,10 +10,9 @@ public partial class GenThread
     /// <summary>
     /// The static constructor resets the shared thread state once, before first use of the type.
     /// </summary>
-    static unsafe GenThread()
+    static GenThread()
     {
         GenThread.Threadcall = 0;
         GenThread.ThreadLive = false;
-        return;
     }
 }
