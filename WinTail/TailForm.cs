@@ -140,15 +140,12 @@ namespace WinTail {
 
       //Instanciate class from DiagGlue.dll
       oGlue = new DiagGlue();
-      string bVer ="";
       if (oGlue == null){
          Console.WriteLine("Could not load diagglue.dll");
       }
       else
       {
-            bVer = "";
-            bVer = oGlue.GetDLLVer();
-            lGluemsg.Text = bVer;
+            lGluemsg.Text = oGlue.GetDLLVer();
       }
       
       WinDiag.Wait wait = new WinDiag.Wait();
@@ -940,8 +937,8 @@ namespace WinTail {
             }
             AppendTxtBox(newData);
         }
-        catch (Exception mment){
-            Console.WriteLine("Exception: {0}, {1}","myTail_MoreData()", mment.Message);
+        catch (Exception e){
+            Console.WriteLine("Exception: {0}, {1}","myTail_MoreData()", e.Message);
         }
     }//End myTail_MoreData
 
@@ -1079,10 +1076,10 @@ namespace WinTail {
          result  = oGlue.SemGetResults(item);
          // StatusText is indexed by the raw result value, so its order must match the status enum:
          // 0 fail, 1 pass, 2 run, 3 load, 4 gone shown as "empty", 5 blink.
-         string s2u =   StatusText[result];
-         if (curText != s2u){
+         string newText = StatusText[result];
+         if (curText != newText){
             //no need to update screen constantly
-            UpdateListBoxItem(statusbox1, s2u, item);
+            UpdateListBoxItem(statusbox1, newText, item);
          }//end if !=
       }//End for
       LogList.Refresh();
@@ -1203,7 +1200,7 @@ namespace WinTail {
    /// backgroundWorker2 calls CreateIPM(2) and then clears FRUListActv[3], "Codec Ch 2".
    /// </summary>
    private void StartThread(int ch){ 
-      int err=oGlue.CreateIPM(ch);
+      oGlue.CreateIPM(ch);
          RemoveFRUItem(ch+1);
    }//end StartThread
 
@@ -1577,7 +1574,7 @@ namespace WinTail {
                  gFactory = true;
              }
              rfkMount.Close();
-         }catch (Exception ex){
+         }catch (Exception){
              if (rfkMount != null){
                  rfkMount.Close();
              }
